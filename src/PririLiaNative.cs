@@ -15,13 +15,13 @@ public static class PririLiaNative
     [DllImport("winscard.dll")] static extern int SCardTransmit(IntPtr card,ref SCardIoRequest sendPci,[In] byte[] send,uint sendLength,IntPtr recvPci,[Out] byte[] receive,ref uint receiveLength);
     [StructLayout(LayoutKind.Sequential)] struct SCardIoRequest { public uint Protocol; public uint PciLength; }
 
-    static IntPtr OpenContext(){ IntPtr h; int rc=SCardEstablishContext(2,IntPtr.Zero,IntPtr.Zero,out h); Check(rc,"EstablishContext: Windows Smart Card service/driver"); return h; }
+    static IntPtr OpenContext(){ IntPtr h; Check(SCardEstablishContext(2,IntPtr.Zero,IntPtr.Zero,out h),"EstablishContext: Windows Smart Card service/driver"); return h; }
     static void Check(int rc,string operation){ if(rc!=0) throw new InvalidOperationException(operation+" failed (0x"+((uint)rc).ToString("X8")+")"); }
     /// <summary>
     /// 0x8010002E is returned when no readers are present and is treated as an empty list. The
     /// reader list is a double-null-terminated multi-string, split on the null character.
     /// </summary>
-    static List<string> ReaderNames(IntPtr context){ uint count=0; int rc=SCardListReaders(context,null,null,ref count); if(rc==unchecked((int)0x8010002E)) return new List<string>(); Check(rc,"ListReaders"); if(count==0 || count>8192) throw new InvalidOperationException("Invalid reader-list length"); char[] data=new char[(int)count]; Check(SCardListReaders(context,null,data,ref count),"ListReaders data"); return new List<string>(new string(data).Split(new char[1],StringSplitOptions.RemoveEmptyEntries)); }
+    static List<string> ReaderNames(IntPtr context){ uint count=0; int rc=SCardListReaders(context,null,null,ref count); if(rc==unchecked((int)0x8010002E)) return new List<string>(); Check(rc,"ListReaders"); if(count==0 || count>8192) throw new InvalidOperationException("Invalid reader-list length"); char[] data=new char[count]; Check(SCardListReaders(context,null,data,ref count),"ListReaders data"); return new List<string>(new string(data).Split(new[]{'\0'},StringSplitOptions.RemoveEmptyEntries)); }
     /// <summary>
     /// Only ACR1552 interfaces count, and the SAM slot interface is skipped so the contactless one
     /// is used.
@@ -40,7 +40,7 @@ public static class PririLiaNative
     /// Any status word other than 90 00 throws, so callers never see partial data; the returned
     /// array has the two status bytes removed.
     /// </summary>
-    static byte[] Transmit(IntPtr card,uint protocol,byte[] apdu){ var pci=new SCardIoRequest{Protocol=protocol,PciLength=(uint)Marshal.SizeOf(typeof(SCardIoRequest))}; byte[] recv=new byte[512]; uint n=(uint)recv.Length; Check(SCardTransmit(card,ref pci,apdu,(uint)apdu.Length,IntPtr.Zero,recv,ref n),"Transmit PC/SC command"); if(n<2 || n>recv.Length) throw new InvalidOperationException("Invalid APDU response length"); byte sw1=recv[(int)n-2],sw2=recv[(int)n-1]; if(sw1!=0x90 || sw2!=0) throw new InvalidOperationException("Tag APDU refused 0x"+sw1.ToString("X2")+sw2.ToString("X2")+". STOP, do not retry blindly."); byte[] data=new byte[n-2]; Array.Copy(recv,data,data.Length); return data; }
+    static byte[] Transmit(IntPtr card,uint protocol,byte[] apdu){ var pci=new SCardIoRequest{Protocol=protocol,PciLength=(uint)Marshal.SizeOf(typeof(SCardIoRequest))}; byte[] recv=new byte[512]; uint n=(uint)recv.Length; Check(SCardTransmit(card,ref pci,apdu,(uint)apdu.Length,IntPtr.Zero,recv,ref n),"Transmit PC/SC command"); if(n<2 || n>recv.Length) throw new InvalidOperationException("Invalid APDU response length"); byte sw1=recv[n-2],sw2=recv[n-1]; if(sw1!=0x90 || sw2!=0) throw new InvalidOperationException("Tag APDU refused 0x"+sw1.ToString("X2")+sw2.ToString("X2")+". STOP, do not retry blindly."); byte[] data=new byte[n-2]; Array.Copy(recv,data,data.Length); return data; }
     static byte[] ReadPage(IntPtr card,uint protocol,int page){ if(page<0 || page>255) throw new InvalidOperationException("Page out of supported range"); var result=Transmit(card,protocol,new byte[]{0xFF,0xB0,0x00,(byte)page,0x04}); if(result.Length!=4) throw new InvalidOperationException("Unexpected page size "+result.Length+" at page "+page); return result; }
     /// <summary>
     /// Pages 0 to 3 hold the UID, lock bytes and capability container and are never written here;
